@@ -77,8 +77,7 @@ namespace MDisplayDFU
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
-            // DEV_BROADCAST_DEVICEINTERFACE: its size, its type, a reserved word, then the USB device
-            // interface class that STM32Device enumerates, and an empty dbcc_name
+            // DEV_BROADCAST_DEVICEINTERFACE: size, type, reserved, GetDevices' USB class
             byte[] filter = new byte[32];
             filter[0] = 32;
             filter[4] = DBT_DEVTYP_DEVICEINTERFACE;

@@ -102,16 +102,18 @@ namespace MDisplayDFU
 
             hDev = infoData.DevInst;
 
-            // 1024-byte buffer passed to CM_Get_Device_ID; it is not freed here.
+            // 1024-byte buffer passed to CM_Get_Device_ID, freed on both paths
             ptrDevID = Marshal.AllocHGlobal(1024);
 
             SetupAPI.CRErrorCode er = SetupAPI.CM_Get_Device_ID(hDev, ptrDevID, 1024, 0);
             if (er != SetupAPI.CRErrorCode.CR_SUCCESS)
             {
+                Marshal.FreeHGlobal(ptrDevID);
                 throw new ApplicationException(string.Format("CM_Get_Device_ID failed: {0}", er.ToString()));
             }
 
             deviceID = Marshal.PtrToStringAuto(ptrDevID);
+            Marshal.FreeHGlobal(ptrDevID);
             devicePath = deviceInterfaceDetailData.DevicePath;
 
             return true;
@@ -350,43 +352,48 @@ namespace MDisplayDFU
             IntPtr hSTDFU = IntPtr.Zero;
             STDFUFunction.Call(() => ST.DFU.API.Open(_info.Id, out hSTDFU));
 
-            // set start address
-            uint address = 0x08000000;
-            // DfuSe "set address pointer" command: 0x21 followed by the address little-endian, so
-            // 0x08000000 goes out as 21 00 00 00 08.
-            byte[] addressMessage = { 0x21, (byte)((address >> 0) & 0xFF), (byte)((address >> 8) & 0xFF), (byte)((address >> 16) & 0xFF), (byte)((address >> 24) & 0xFF) };
-            STDFUFunction.Call(() => ST.DFU.API.Dnload(ref hSTDFU, addressMessage, (uint)addressMessage.Length, 0));
+            try
+            {
+                // set start address
+                uint address = 0x08000000;
+                // DfuSe "set address pointer" command: 0x21 followed by the address little-endian, so
+                // 0x08000000 goes out as 21 00 00 00 08.
+                byte[] addressMessage = { 0x21, (byte)((address >> 0) & 0xFF), (byte)((address >> 8) & 0xFF), (byte)((address >> 16) & 0xFF), (byte)((address >> 24) & 0xFF) };
+                STDFUFunction.Call(() => ST.DFU.API.Dnload(ref hSTDFU, addressMessage, (uint)addressMessage.Length, 0));
                        
-            ST.DFU.DFUSTATUS status = default(ST.DFU.DFUSTATUS);
-            STDFUFunction.Call(() => ST.DFU.API.GetStatus(ref hSTDFU, ref status));
-            // The first GetStatus after the command must report dfuDNBUSY, meaning the board
-            // accepted the address and is executing it.
-            if (status.bState != ST.DFU.StateCode.dfuDNBUSY)
-                throw new Exception(string.Format("Set Start Address failed: {0}", status.bState.ToString()));
-            status = default(ST.DFU.DFUSTATUS);
+                ST.DFU.DFUSTATUS status = default(ST.DFU.DFUSTATUS);
+                STDFUFunction.Call(() => ST.DFU.API.GetStatus(ref hSTDFU, ref status));
+                // The first GetStatus after the command must report dfuDNBUSY, meaning the board
+                // accepted the address and is executing it.
+                if (status.bState != ST.DFU.StateCode.dfuDNBUSY)
+                    throw new Exception(string.Format("Set Start Address failed: {0}", status.bState.ToString()));
+                status = default(ST.DFU.DFUSTATUS);
 
-            // The second GetStatus lets the command finish; errTARGET here means the board
-            // rejected this address.
-            STDFUFunction.Call(() => ST.DFU.API.GetStatus(ref hSTDFU, ref status));
-            if (status.bState == ST.DFU.StateCode.dfuERROR && status.bStatus == ST.DFU.StatusCode.errTARGET)
-                throw new Exception(string.Format("Start address 0x{0} is not supported", address.ToString("X8")));
+                // The second GetStatus lets the command finish; errTARGET here means the board
+                // rejected this address.
+                STDFUFunction.Call(() => ST.DFU.API.GetStatus(ref hSTDFU, ref status));
+                if (status.bState == ST.DFU.StateCode.dfuERROR && status.bStatus == ST.DFU.StatusCode.errTARGET)
+                    throw new Exception(string.Format("Start address 0x{0} is not supported", address.ToString("X8")));
 
-            // send zero length dummy transfer - this triggers a reset
-            byte[] dummy = new byte[0];
-            // A zero-length download after the address tells the board to leave DFU and jump to
-            // the address just set.
-            STDFUFunction.Call(() => ST.DFU.API.Dnload(ref hSTDFU, dummy, 0, 0));
+                // send zero length dummy transfer - this triggers a reset
+                byte[] dummy = new byte[0];
+                // A zero-length download after the address tells the board to leave DFU and jump to
+                // the address just set.
+                STDFUFunction.Call(() => ST.DFU.API.Dnload(ref hSTDFU, dummy, 0, 0));
 
-            // check status            
-            status = default(ST.DFU.DFUSTATUS);
-            STDFUFunction.Call(() => ST.DFU.API.GetStatus(ref hSTDFU, ref status));
-            // dfuMANIFEST is the only accepted state here; the board then resets and re-enumerates
-            // as the application device.
-            if (status.bState != ST.DFU.StateCode.dfuMANIFEST)
-                throw new Exception(string.Format("Failed to leave DFU mode: {0}", status.bState.ToString()));
-
-            // close dfu handle
-            STDFUFunction.Call(() => ST.DFU.API.Close(ref hSTDFU));
+                // check status            
+                status = default(ST.DFU.DFUSTATUS);
+                STDFUFunction.Call(() => ST.DFU.API.GetStatus(ref hSTDFU, ref status));
+                // dfuMANIFEST is the only accepted state here; the board then resets and re-enumerates
+                // as the application device.
+                if (status.bState != ST.DFU.StateCode.dfuMANIFEST)
+                    throw new Exception(string.Format("Failed to leave DFU mode: {0}", status.bState.ToString()));
+            }
+            finally
+            {
+                // close dfu handle
+                STDFUFunction.Call(() => ST.DFU.API.Close(ref hSTDFU));
+            }
         }
 
     }

@@ -82,8 +82,7 @@ int RegQueryValueEx(uintptr_t key, const char *name, int reserved, DWORD *type, 
 {
     if (strcmp(name, "PortName") || !*ports[key - 1])
         return 2; /* ERROR_FILE_NOT_FOUND */
-    *type = 1; /* REG_SZ */
-    *size = strlen(strcpy(data, ports[key - 1])) + 1;
+    strcpy(data, ports[key - 1]);
     return 0;
 }
 
