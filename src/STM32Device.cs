@@ -57,7 +57,6 @@ namespace MDisplayDFU
 
             SetupAPI.DeviceInterfaceData deviceInterfaceData = new SetupAPI.DeviceInterfaceData();
             infoData = new SetupAPI.DevInfoData();
-            IntPtr hDev;
             SetupAPI.DeviceInterfaceDetailData deviceInterfaceDetailData = new SetupAPI.DeviceInterfaceDetailData();
 
             bool result = true;
@@ -100,12 +99,10 @@ namespace MDisplayDFU
                 throw new ApplicationException(string.Format("SetupDiGetDeviceInterfaceDetail failed: 0x{0}", lastError.ToString("X8")));
             }
 
-            hDev = infoData.DevInst;
-
             // 1024-byte buffer passed to CM_Get_Device_ID, freed on both paths
             ptrDevID = Marshal.AllocHGlobal(1024);
 
-            SetupAPI.CRErrorCode er = SetupAPI.CM_Get_Device_ID(hDev, ptrDevID, 1024, 0);
+            SetupAPI.CRErrorCode er = SetupAPI.CM_Get_Device_ID(infoData.DevInst, ptrDevID, 1024, 0);
             if (er != SetupAPI.CRErrorCode.CR_SUCCESS)
             {
                 Marshal.FreeHGlobal(ptrDevID);
@@ -131,7 +128,7 @@ namespace MDisplayDFU
 
             UInt32 type = 0;
             StringBuilder data = new StringBuilder(1024);
-            UInt32 nSize = (uint)(data.Capacity);
+            UInt32 nSize = (uint)data.Capacity;
 
             // A missing PortName value leaves portName null rather than throwing.
             if (SetupAPI.RegQueryValueEx(hDevRegKey, "PortName", 0, out type, data, ref nSize) == 0)
@@ -257,7 +254,7 @@ namespace MDisplayDFU
                     STDFUFunction.Call(() => ST.DFUPRT.API.StopOperation(operationId, out resultContext));
                     throw;
                 }
-                displayStatus((uint)resultContext.Percent);
+                displayStatus(resultContext.Percent);
             }
             while (resultContext.Percent != 100);
         }
