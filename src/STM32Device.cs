@@ -8,7 +8,6 @@ using ST;
 using ST.DFUFiles;
 using ST.DFUPRT;
 using ST.DFU;
-using System.Linq.Expressions;
 
 namespace MDisplayDFU
 {
